@@ -23,6 +23,7 @@ namespace CurvedSurfacePlugin
           toolMnu.Text = "Curved Surface Generator";
       toolMnu.Click += new System.EventHandler(CurvedSurface_Click);
       ui.Menus.mnuPlugins.DropDownItems.Add(toolMnu);
+      getSettings();
     }
         
     /// <summary>
@@ -237,6 +238,7 @@ namespace CurvedSurfacePlugin
         // The dialog reopens at the position stored in Params.
         cs.DesktopLocation = new Point(Params.formXpos, Params.formYpos);
         cs.ShowDialog();
+        saveSettings();
        }
     }
 

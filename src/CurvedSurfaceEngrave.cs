@@ -8,7 +8,6 @@ using CamBam.CAD;
 using CamBam.Geom;
 using CamBam.Util;
 using CamBam.UI;
-using CamBam.UI.AddIns;
 using CamBam.CAM;
 
 using System.Linq;
