@@ -104,6 +104,7 @@ namespace CurvedSurfacePlugin
             {
               p.Add(0, 0, 0);
             }
+            p.Tag = ((PointList)selected[i]).Tag;
             selected[i] = p;
             lineCount++;
             seedType = 1;

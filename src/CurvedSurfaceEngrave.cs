@@ -287,7 +287,7 @@ namespace CurvedSurfacePlugin
         MessageBox.Show(TextTranslation.Translate("WARNING - TargetDepth of ") + targetDepth + TextTranslation.Translate(" is too large for geometry size of ") + len, TextTranslation.Translate("Warning..."), MessageBoxButtons.OK, MessageBoxIcon.Warning);
       }
       // check for too many segments (slow loading of gcode)
-      double nSeg = theta / (thetaAccuracy * Math.PI / 180.0);
+      double nSeg = theta / thetaAccuracy;
 
       if (type != 5 && (nSeg > Params.maxSegments))
       {
