@@ -203,7 +203,7 @@ namespace CurvedSurfacePlugin
     private TextBox addNumber(TabPage page, string name, string label, double value)
     {
       TextBox box = addField(page, name, label, new TextBox());
-      box.Text = value.ToString(CultureInfo.CurrentCulture);
+      box.Text = value.ToString("R", CultureInfo.CurrentCulture);
       numberFields.Add(box);
       return box;
     }
