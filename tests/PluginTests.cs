@@ -78,7 +78,9 @@ namespace CurvedSurfacePlugin.Tests
       Run(look, circle, Poly(15, 0, 1, 20, 0, -2, 25, 0, 1));
       Assert.Equal(new double[] { 3, 5, 15, 0, 25, 0, 20, 0, 360 }, new double[] { Params.seedType, surfaceType }.Concat(fields));
       Assert.Same(circle, Params.pathToFollow);
-      Run(look, Poly(15, 0, 1, 20, 0, -2, 25, 0, 1), Tagged(Line(0, 0, 0, 30)));
+      PointList path = Tagged(new PointList());
+      path.Points.AddRange(new[] { new Point3F(0, 0, 0), new Point3F(0, 30, 0) });
+      Run(look, Poly(15, 0, 1, 20, 0, -2, 25, 0, 1), path);
       Assert.Equal(30, ((Polyline)Params.pathToFollow).GetPerimeter());
       Assert.Equal(15, Params.surfacePolyline.FirstPoint.X);
       Assert.Empty(messages);
