@@ -111,14 +111,14 @@ namespace CurvedSurfacePlugin
           }
           else if (selected[i] is Polyline)
           {
-            // Counted before arcs are removed: a 3-point polyline gives 2 segments, so it is
-            // treated as a multi-segment profile (type 3).
-            seedType = ((Polyline)selected[i]).Points.Count - 1;
             ((Polyline)selected[i]).ApplyTransformation();
             ((Polyline)selected[i]).Transform.SetIdentity();
             // RemoveArcs returns a new polyline, so its transform is applied and reset too. It
             // then takes the source's Tag and ID.
             Polyline p1 = ((Polyline)selected[i]).RemoveArcs(0.01);
+            // Counted after arcs are removed: a 3-point polyline, or a bulged segment, gives 2 or
+            // more segments, so it is treated as a multi-segment profile (type 3).
+            seedType = p1.Points.Count - 1;
             p1.ApplyTransformation();
             p1.Transform.SetIdentity();
             p1.Tag = ((Polyline)selected[i]).Tag;
@@ -239,6 +239,7 @@ namespace CurvedSurfacePlugin
         // The dialog reopens at the position stored in Params.
         cs.DesktopLocation = new Point(Params.formXpos, Params.formYpos);
         cs.ShowDialog();
+        cs.Dispose();
         saveSettings();
        }
     }

@@ -1863,9 +1863,9 @@ namespace CurvedSurfacePlugin
         z2 = points.ToArray().ElementAt(index+1).Point.Z;
 
         double slopeA = 0.0;
-        if (Math.Abs(x0 - x2) < zeroError && Math.Abs(y0 - y2) < zeroError)
+        if (Math.Abs(x0 - x1b) < zeroError && Math.Abs(y0 - y1b) < zeroError)
         {
-          result = (1.0 / zeroError) * (z2 - z0);
+          slopeA = (1.0 / zeroError) * (z1b - z0);
         }
         else
         {
@@ -1873,9 +1873,9 @@ namespace CurvedSurfacePlugin
         }
         double slopeB = 0.0;
         
-        if (Math.Abs(x0 - x2) < zeroError && Math.Abs(y0 - y2) < zeroError)
+        if (Math.Abs(x2 - x1b) < zeroError && Math.Abs(y2 - y1b) < zeroError)
         {
-          result = (1.0 / zeroError) * (z2 - z0);
+          slopeB = (1.0 / zeroError) * (z2 - z1b);
         }
         else
         {

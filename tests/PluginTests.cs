@@ -58,6 +58,13 @@ namespace CurvedSurfacePlugin.Tests
       Assert.Equal(3, Params.surfacePolyline.Points.Count);
       Assert.Null(Params.pathToFollow);
 
+      // A single bulged segment is a curved profile, not a straight line.
+      Polyline bulged = new Polyline();
+      bulged.Add(0, 0, 0, 1);
+      bulged.Add(10, 0, 0);
+      Run(look, bulged);
+      Assert.Equal(new double[] { 3, 5 }, new double[] { Params.seedType, surfaceType });
+
       Spline spline = new Spline();
       spline.Points.AddRange(new[] { new Point3F(0, 0, 0), new Point3F(5, 0, -1), new Point3F(9, 0, 0) });
       Run(look, spline);

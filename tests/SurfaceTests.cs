@@ -112,6 +112,13 @@ namespace CurvedSurfacePlugin.Tests
       {
         Assert.Equal(new[] { 1.667, i, 0, 5, i, -2, 8.333, i, 0 }, points(passes[i]).OrderBy(p => p.X).SelectMany(p => new[] { Math.Round(p.X, 3), p.Y, p.Z }));
       }
+
+      // A vertical step's slope is its rise over zeroError (accuracy / 100000), as at the ends,
+      // averaged with the neighbouring one: the flat end mill's Z compensation is r times that.
+      Run(Set("width", 0, "depthIncrement", 5, "toolType", 1), Poly(0, 0, 1, 4, 0, -1, 4, 0, -3, 10, 0, 1));
+      Polyline pass = Passes("New Layer 1").Single();
+      Assert.Equal(-1 - 2.5 * (0.5 + 2 / 5e-6) / 2, pass.Points[1].Point.Z, 1e-3);
+      Assert.Equal(-3 - 2.5 * (2 / 5e-6 - 4 / 6.0) / 2, pass.Points[2].Point.Z, 1e-3);
     }
 
     [Fact]
