@@ -391,7 +391,7 @@ namespace CurvedSurfacePlugin
             addKounts();
 
             bool writePoint = true;
-            double localTipRadius;
+            double slopeAngle;
             double tipXadjust = 0.0;
             double tipZadjust = 0.0;
 
@@ -411,9 +411,8 @@ namespace CurvedSurfacePlugin
                 z2 = z1 - Math.Abs((z1 - z2) / (v1 - v2)) * (len - v1);
                 v2 = len;
               }
-              // Named as a radius but holds the segment's slope angle. It drives the tip
-              // compensation below.
-              localTipRadius = Math.Atan2(Math.Abs(z2 - z1), Math.Abs(v2 - v1));
+              // The segment's slope angle drives the tip compensation below.
+              slopeAngle = Math.Atan2(Math.Abs(z2 - z1), Math.Abs(v2 - v1));
 
               // modd for ball and endmill
               tipXadjust = 0.0;
@@ -422,8 +421,8 @@ namespace CurvedSurfacePlugin
               {
                 // ball endmill has a radius, Xadjust has the x value to correct,
                 // Z adjust has the z value to correct
-                tipXadjust = (toolDiameter / 2.0) * Math.Sin(localTipRadius);
-                tipZadjust = (toolDiameter / 2.0) * (1.0 - Math.Cos(localTipRadius));
+                tipXadjust = (toolDiameter / 2.0) * Math.Sin(slopeAngle);
+                tipZadjust = (toolDiameter / 2.0) * (1.0 - Math.Cos(slopeAngle));
               }
               if (toolType == 1)
               {
@@ -555,7 +554,7 @@ namespace CurvedSurfacePlugin
             addKounts();
 
             bool writePoint = true;
-            double localTipRadius;
+            double slopeAngle;
             double tipXadjust = 0.0;
             double tipZadjust = 0.0;   // z value to correct
             bool skipMove = false;
@@ -576,7 +575,7 @@ namespace CurvedSurfacePlugin
               {
                 v2 = len;
               }
-              localTipRadius = Math.Atan2(Math.Abs(z2 - z1), Math.Abs(v2 - v1));
+              slopeAngle = Math.Atan2(Math.Abs(z2 - z1), Math.Abs(v2 - v1));
 
               // adjust for tip radius for ball and endmill - should do for vbit, but don't know what
               // router controller does with endmill type of cut (no depth benefit)
@@ -588,8 +587,8 @@ namespace CurvedSurfacePlugin
               {
                 // ball endmill has a radius, Xadjust has the x value to correct,
                 // Z adjust has the z value to correct
-                tipXadjust = (toolDiameter / 2.0) * Math.Sin(localTipRadius);
-                tipZadjust = -(toolDiameter / 2.0) * (1.0 - Math.Cos(localTipRadius));
+                tipXadjust = (toolDiameter / 2.0) * Math.Sin(slopeAngle);
+                tipZadjust = -(toolDiameter / 2.0) * (1.0 - Math.Cos(slopeAngle));
 
                 // factor out the ball endmill radius on edges for tool offset
                 tipXadjust *= Math.Abs(dr / targetDepth);
@@ -783,7 +782,7 @@ namespace CurvedSurfacePlugin
             addKounts();
 
             bool writePoint = true;
-            double localTipRadius;
+            double slopeAngle;
             double tipXadjust = 0.0;
             double tipZadjust = 0.0;
 
@@ -802,7 +801,7 @@ namespace CurvedSurfacePlugin
                 z2 = z1 - Math.Abs((z1 - z2) / (v1 - v2)) * (len - v1);
                 v2 = len;
               }
-              localTipRadius = Math.Atan(Math.Abs((z2 - z1) / (v2 - v1)));
+              slopeAngle = Math.Atan(Math.Abs((z2 - z1) / (v2 - v1)));
 
               // modd for ball and endmill
               tipXadjust = 0.0;
@@ -811,8 +810,8 @@ namespace CurvedSurfacePlugin
               {
                 // ball endmill has a radius, Xadjust has the x value to correct,
                 // Z adjust has the z value to correct
-                tipXadjust = (toolDiameter / 2.0) * Math.Sin(localTipRadius);
-                tipZadjust = (toolDiameter / 2.0) * (1.0 - Math.Cos(localTipRadius));
+                tipXadjust = (toolDiameter / 2.0) * Math.Sin(slopeAngle);
+                tipZadjust = (toolDiameter / 2.0) * (1.0 - Math.Cos(slopeAngle));
               }
               if (toolType == 1)
               {
@@ -941,7 +940,7 @@ namespace CurvedSurfacePlugin
             addKounts();
 
             bool writePoint = true;
-            double localTipRadius;
+            double slopeAngle;
             double tipXadjust = 0.0;
             double tipZadjust = 0.0;
             bool skipMove = false;
@@ -958,7 +957,7 @@ namespace CurvedSurfacePlugin
               z1 = (rad + targetDepth) - (rad + targetDepth + dr) * Math.Cos(phi1);
               z2 = (rad + targetDepth) - (rad + targetDepth + dr) * Math.Cos(phi2);
 
-              localTipRadius = Math.Atan2(Math.Abs(z2 - z1), Math.Abs(v2 - v1));
+              slopeAngle = Math.Atan2(Math.Abs(z2 - z1), Math.Abs(v2 - v1));
 
               // adjust for tip radius for ball and endmill - should do for vbit, but don't know what
 
@@ -970,8 +969,8 @@ namespace CurvedSurfacePlugin
               {
                 // ball endmill has a radius, Xadjust has the x value to correct,
                 // Z adjust has the z value to correct
-                tipXadjust = (toolDiameter / 2.0) * Math.Sin(localTipRadius);
-                tipZadjust = -(toolDiameter / 2.0) * (1.0 - Math.Cos(localTipRadius));
+                tipXadjust = (toolDiameter / 2.0) * Math.Sin(slopeAngle);
+                tipZadjust = -(toolDiameter / 2.0) * (1.0 - Math.Cos(slopeAngle));
 
                 // factor out the ball endmill radius on edges for tool offset
                 tipXadjust *= Math.Abs(dr / targetDepth);
@@ -990,7 +989,7 @@ namespace CurvedSurfacePlugin
                 }
                 else
                 {
-                  tipZadjust = toolDiameter * Math.Tan(localTipRadius);
+                  tipZadjust = toolDiameter * Math.Tan(slopeAngle);
                 }
 
                 // make the "end" of the ellipse an arbitrary linear feed at a constant rate to avoid the gouge
@@ -1116,7 +1115,7 @@ namespace CurvedSurfacePlugin
           double lenF = v.Length * Math.Abs(z) / Math.Abs(targetDepth);
           // Constant ramp angle of the wedge. The same tip compensation serves every pass at this
           // depth.
-          double ip = Math.Atan(Math.Abs(z) / lenF);
+          double rampAngle = Math.Atan(Math.Abs(z) / lenF);
 
           // adjust for tip radius for ball and endmill - should do for vbit, but don't know what
           // router controller does with endmill type of cut (no depth benefit)
@@ -1127,8 +1126,8 @@ namespace CurvedSurfacePlugin
           {
             // ball endmill has a radius, Xadjust has the x value to correct,
             // Z adjust has the z value to correct
-            tipXadjust = (toolDiameter / 2.0) * Math.Sin(ip);
-            tipZadjust = -(toolDiameter / 2.0) * (1.0 - Math.Cos(ip));
+            tipXadjust = (toolDiameter / 2.0) * Math.Sin(rampAngle);
+            tipZadjust = -(toolDiameter / 2.0) * (1.0 - Math.Cos(rampAngle));
           }
           if (toolType == 1)
           {
