@@ -34,15 +34,14 @@ namespace CurvedSurfacePlugin
     public static void CurvedSurface_Click(object source, EventArgs ev)
     {
       ICADView _view = CamBamUI.MainUI.ActiveView;
-      CADFile _file = _view.CADFile;
       int lineCount = 0;
       int circleCount = 0;
       int arcCount = 0;
       // -2 means no valid combination was found. Unless a branch below sets it, the selection ends
       // at the warning further down.
       int suppliedType = -2;
-      // Holds the segment count of the last profile seen. 1 means a single straight segment.
-      int seedType = 0;
+      // Of the last profile seen: 1 means a single straight segment.
+      int segmentCount = 0;
       int errorDetected = 0;
       string Tag1 = "", Tag2 = "";
       object suppliedPath = null;
@@ -69,7 +68,7 @@ namespace CurvedSurfacePlugin
             p.Add(lns[1].X, lns[1].Y, lns[1].Z);
             p.Tag = ((Line)selected[i]).Tag;
             lineCount++;
-            seedType = 1;
+            segmentCount = 1;
             selected[i] = p;
           }
           else if (selected[i] is Spline)
@@ -82,11 +81,11 @@ namespace CurvedSurfacePlugin
             Polyline[] pline = spline.ConvertToPolylines(true);
             // Flattens any arcs into straight segments within 0.01 drawing units.
             Polyline p = pline[0].RemoveArcs(0.01);
-            p.Tag = ((Spline)selected[i]).Tag;
+            p.Tag = spline.Tag;
             p.ID = spline.ID;
             selected[i] = p;
             // Segment count is read from the converted polyline before its arcs are removed.
-            seedType = pline[0].NumSegments;
+            segmentCount = pline[0].NumSegments;
             lineCount++;
           }
           else if (selected[i] is PointList)
@@ -107,7 +106,7 @@ namespace CurvedSurfacePlugin
             p.Tag = ((PointList)selected[i]).Tag;
             selected[i] = p;
             lineCount++;
-            seedType = 1;
+            segmentCount = 1;
           }
           else if (selected[i] is Polyline)
           {
@@ -118,13 +117,13 @@ namespace CurvedSurfacePlugin
             Polyline p1 = ((Polyline)selected[i]).RemoveArcs(0.01);
             // Counted after arcs are removed: a 3-point polyline, or a bulged segment, gives 2 or
             // more segments, so it is treated as a multi-segment profile (type 3).
-            seedType = p1.Points.Count - 1;
+            segmentCount = p1.Points.Count - 1;
             p1.ApplyTransformation();
             p1.Transform.SetIdentity();
             p1.Tag = ((Polyline)selected[i]).Tag;
             p1.ID = ((Polyline)selected[i]).ID;
             selected[i] = p1;
-            if (seedType > 1)
+            if (segmentCount > 1)
             {
               suppliedType = 3;
             }
@@ -188,7 +187,7 @@ namespace CurvedSurfacePlugin
         // 3 a multi-segment profile or any profile-plus-path pair.
         if (lineCount == 1 && circleCount == 0 && arcCount == 0 )
         {
-          if(seedType == 1)
+          if(segmentCount == 1)
           {
             suppliedType = 0;
           }
