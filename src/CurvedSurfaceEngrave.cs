@@ -374,12 +374,12 @@ namespace CurvedSurfacePlugin
           // Angle at which the offset circle reaches the half-length len.
           phiLast = Math.Asin(len / (rad + dr));
 
-          double n = 0.0 + widthAdjust;
+          double n = widthAdjust;
 
           do
           {
             count += 1;
-            progress = (double)count * 100.0 / (double)nCuts;
+            progress = count * 100.0 / nCuts;
             setProgress(progress);
             // The start angle puts z1 at exactly 0, so every cut starts at the stock surface: (rad
             // + dr)·cos(phi1) = rad.
@@ -528,12 +528,12 @@ namespace CurvedSurfacePlugin
           phiLast = Math.Acos((rad + targetDepth) / (rad + targetDepth + dr));
           phiFirst = -phiLast;
 
-          double n = 0.0 + widthAdjust;
+          double n = widthAdjust;
 
           do
           {
             count += 1;
-            progress = (double)count * 100.0 / (double)nCuts;
+            progress = count * 100.0 / nCuts;
             setProgress(progress);
             phi1 = phiFirst;
             phi2 = phi1 + dphi;
@@ -773,7 +773,7 @@ namespace CurvedSurfacePlugin
           do
           {
             count += 1;
-            progress = (double)count * 100.0 / (double)nCuts;
+            progress = count * 100.0 / nCuts;
             setProgress(progress);
             phi1 = Math.Acos(rad / (rad + dr));
             phi2 = phi1 + dphi;
@@ -931,7 +931,7 @@ namespace CurvedSurfacePlugin
           do
           {
             count += 1;
-            progress = (double)count * 100.0 / (double)nCuts;
+            progress = count * 100.0 / nCuts;
             setProgress(progress);
             phi1 = 0.0;
             phi2 = phi1 + dphi;
@@ -1144,11 +1144,11 @@ namespace CurvedSurfacePlugin
             tipZadjust = 0.0;
           }
 
-          double n = 0.0 + widthAdjust;
+          double n = widthAdjust;
           do
           {
             count += 1;
-            progress = (double)count * 100.0 / (double)nCuts;
+            progress = count * 100.0 / nCuts;
             setProgress(progress);
             Polyline newPath = new Polyline();
             addKounts();
@@ -1179,7 +1179,7 @@ namespace CurvedSurfacePlugin
               n = width;
             }
           } while (n <= width);
-          if (z <= targetDepth + depthIncrement * 1.0)
+          if (z <= targetDepth + depthIncrement)
           {
             stepover = stepoverFinishing;
           }
@@ -1331,13 +1331,13 @@ namespace CurvedSurfacePlugin
             }
           }
 
-          double n = 0.0 + widthAdjust;
-          double n1 = 0.0 + widthAdjust;
+          double n = widthAdjust;
+          double n1 = widthAdjust;
           // create final "spiral"
           do
           {
             count += 1;
-            progress = (double)count * 100.0 / (double)nCuts;
+            progress = count * 100.0 / nCuts;
             setProgress(progress);
 
             addKounts();
@@ -1516,7 +1516,7 @@ namespace CurvedSurfacePlugin
 
           } while (n <= width || n1 <= apathEnd && apath);
 
-          if (z <= targetDepth + depthIncrement * 1.0)
+          if (z <= targetDepth + depthIncrement)
           {
             stepover = stepoverFinishing;
           }
@@ -1682,7 +1682,6 @@ namespace CurvedSurfacePlugin
 
     private Polyline[] zeroCrossings(Polyline p)
     {
-      List<Point2F> points = new List<Point2F>();
       List<Polyline> polylines = new List<Polyline>();
 
       double x1 = 0, x2 = 0, y1 = 0, y2 = 0, z1 = 0, z2 = 0;
@@ -1722,9 +1721,6 @@ namespace CurvedSurfacePlugin
             // at x = 0 - (-1)(2)/2 = 1.
             newX = x1 - z1 * (x2 - x1) / (z2 - z1);
             newY = y1 - z1 * (y2 - y1) / (z2 - z1);
-            Point2F p2 = new Point2F(newX, newY);
-            points.Add(p2);
-
             np.Add(newX, newY, 0.0);
             polylines.Add(np);
             np = new Polyline();
@@ -1807,13 +1803,13 @@ namespace CurvedSurfacePlugin
       // overflow of Count = 20 to 19...
       if (index < 1)
       {
-        x0 = points.ToArray().ElementAt(0).Point.X;   // 0
-        y0 = points.ToArray().ElementAt(0).Point.Y;
-        z0 = points.ToArray().ElementAt(0).Point.Z;
+        x0 = points[0].Point.X;   // 0
+        y0 = points[0].Point.Y;
+        z0 = points[0].Point.Z;
 
-        x1 = points.ToArray().ElementAt(1).Point.X;   // 1
-        y1 = points.ToArray().ElementAt(1).Point.Y;
-        z1 = points.ToArray().ElementAt(1).Point.Z;
+        x1 = points[1].Point.X;   // 1
+        y1 = points[1].Point.Y;
+        z1 = points[1].Point.Z;
 
         if (Math.Abs(x0 - x1) < zeroError && Math.Abs(y0 - y1) < zeroError)
         {
@@ -1828,13 +1824,13 @@ namespace CurvedSurfacePlugin
       }
       else if (index >= (cnt - 1))
       {
-        x0 = points.ToArray().ElementAt(cnt - 2).Point.X;  // 19
-        y0 = points.ToArray().ElementAt(cnt - 2).Point.Y;
-        z0 = points.ToArray().ElementAt(cnt - 2).Point.Z;
+        x0 = points[cnt - 2].Point.X;  // 19
+        y0 = points[cnt - 2].Point.Y;
+        z0 = points[cnt - 2].Point.Z;
 
-        x1 = points.ToArray().ElementAt(cnt - 1).Point.X;  // 20
-        y1 = points.ToArray().ElementAt(cnt - 1).Point.Y;
-        z1 = points.ToArray().ElementAt(cnt - 1).Point.Z;
+        x1 = points[cnt - 1].Point.X;  // 20
+        y1 = points[cnt - 1].Point.Y;
+        z1 = points[cnt - 1].Point.Z;
 
         if (Math.Abs(x0 - x1) < zeroError && Math.Abs(y0 - y1) < zeroError)
         {
@@ -1849,17 +1845,17 @@ namespace CurvedSurfacePlugin
       else
       {
         // average of the slopes on both sides
-        x0 = points.ToArray().ElementAt(index-1).Point.X;
-        y0 = points.ToArray().ElementAt(index-1).Point.Y;
-        z0 = points.ToArray().ElementAt(index-1).Point.Z;
+        x0 = points[index-1].Point.X;
+        y0 = points[index-1].Point.Y;
+        z0 = points[index-1].Point.Z;
 
-        double x1b = points.ToArray().ElementAt(index).Point.X;
-        double y1b = points.ToArray().ElementAt(index).Point.Y;
-        double z1b = points.ToArray().ElementAt(index).Point.Z;
+        double x1b = points[index].Point.X;
+        double y1b = points[index].Point.Y;
+        double z1b = points[index].Point.Z;
 
-        x2 = points.ToArray().ElementAt(index+1).Point.X;
-        y2 = points.ToArray().ElementAt(index+1).Point.Y;
-        z2 = points.ToArray().ElementAt(index+1).Point.Z;
+        x2 = points[index+1].Point.X;
+        y2 = points[index+1].Point.Y;
+        z2 = points[index+1].Point.Z;
 
         double slopeA = 0.0;
         if (Math.Abs(x0 - x1b) < zeroError && Math.Abs(y0 - y1b) < zeroError)
@@ -2178,11 +2174,9 @@ namespace CurvedSurfacePlugin
       // Ensures an active part exists before reading its machining operations.
       CamBamUI.MainUI.CADFileTree.CADFile.EnsureActivePart(false);
       MachineOps mops = CamBamUI.MainUI.CADFileTree.CADFile.ActivePart.MachineOps;
-      string str = "";
 
       foreach (MachineOp mop in mops)
       {
-        str = str + "," + mop.Name;
         if (mop.Name.Equals(name))
         {
           rv = true;
