@@ -2109,16 +2109,16 @@ namespace CurvedSurfacePlugin
       }
       string inputName = mop.Name;
 
-      bool fn = true;
-      int ifn = 0;
+      bool nameInUse = true;
+      int tries = 0;
       // At most five names are tried. After that the last suffix is used even if it still clashes.
-      while (fn && ifn < 5)
+      while (nameInUse && tries < 5)
       {
-        ifn++;
-        fn = MOPexists(inputName);
-        if (fn)
+        tries++;
+        nameInUse = MOPexists(inputName);
+        if (nameInUse)
         {
-          inputName = mop.Name + "-" + ifn;
+          inputName = mop.Name + "-" + tries;
         }
       }
       mop.Name = inputName;
@@ -2143,9 +2143,9 @@ namespace CurvedSurfacePlugin
         toolTypeMOP = 4;
       }
 
-      CamBam.Values.CBValue<ToolProfiles> toolTypeX = mop.ToolProfile;
-      toolTypeX.SetValue(toolTypeMOP);
-      mop.ToolProfile = toolTypeX;
+      CamBam.Values.CBValue<ToolProfiles> toolProfile = mop.ToolProfile;
+      toolProfile.SetValue(toolTypeMOP);
+      mop.ToolProfile = toolProfile;
       CamBam.Values.CBValue<double> incr = mop.DepthIncrement;
 
       // Depth and increment are zero because every pass already carries its Z in the geometry.
