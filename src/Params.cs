@@ -63,7 +63,7 @@ namespace CurvedSurfacePlugin
 
         // Fifth Tab
         public static string settingsPath = "CurvedSurfacePluginSettings.config";
-        public static int toolType = 0; // 0=Flat, 1=Ball
+        public static int toolType = 0; // 0=Ball, 1=Flat, 2=V-cutter
         public static bool insideEdge = false;  // false=the path is the center of the sphere. true=the path is on the edge of the sphere.
         public static bool finalCutOnly = false;
         public static bool addMOP = false;
