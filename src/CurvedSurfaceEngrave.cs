@@ -1544,7 +1544,7 @@ namespace CurvedSurfacePlugin
       // working or flattened / sinewaved path to zero axis in Z.
 
 
-      double tPeri = 0.0, newAngle = 0.0, distTraveled = 0.0;
+      double tPeri = 0.0, offsetX = 0.0, distTraveled = 0.0;
       double newT = 0.0;
       Vector2F pWT = default(Vector2F);
       Polyline pathP = null;
@@ -1613,9 +1613,9 @@ namespace CurvedSurfacePlugin
         // Distance along the arc becomes an angle in radians past fromAngle. The point keeps its
         // radius dp from the centre, and the result is the offset to that rotated position.
         double db = distTraveled / Params.radius;
-        newAngle = Params.cx + dp * Math.Cos(Params.fromAngle * Math.PI / 180.0 + db ) - cpx;
-        double newAngle1 = Params.cy + dp * Math.Sin((Params.fromAngle * Math.PI / 180.0) + db) - cpy;
-        pWT = new Vector2F(newAngle, newAngle1);
+        offsetX = Params.cx + dp * Math.Cos(Params.fromAngle * Math.PI / 180.0 + db ) - cpx;
+        double offsetY = Params.cy + dp * Math.Sin((Params.fromAngle * Math.PI / 180.0) + db) - cpy;
+        pWT = new Vector2F(offsetX, offsetY);
 
       }
       else if (Params.pathToFollow is Circle)
@@ -1633,9 +1633,9 @@ namespace CurvedSurfacePlugin
         double db = Params.fromAngle * Math.PI / 180.0 + distTraveled / Params.radius;
         // For circles the X term is subtracted, not added as for arcs, so the sweep runs in the
         // opposite X sense.
-        newAngle = Params.cx - dp * Math.Cos(db) - cpx;
-        double newAngle1 = Params.cy + dp * Math.Sin(db) - cpy;
-        pWT = new Vector2F(newAngle, newAngle1);
+        offsetX = Params.cx - dp * Math.Cos(db) - cpx;
+        double offsetY = Params.cy + dp * Math.Sin(db) - cpy;
+        pWT = new Vector2F(offsetX, offsetY);
       }
 
       return pWT;
