@@ -742,11 +742,9 @@ namespace CurvedSurfacePlugin
         }
         startAR = startAR + widthAdjust;
         endAR = endAR - widthAdjust;
-        int nn = 0;
         do
         {
           kountP += 1;
-          nn += 1;
           flag = true;
           beta = alpha / 2.0;
 
